@@ -255,7 +255,7 @@ internal sealed class AttackScanner
 
     private static void ScanExchangeIisLogons(List<AttackEvent> attacks, List<string> errors, DateTimeOffset since, ScannerConfiguration configuration)
     {
-        var roots = configuration.IisLogRoots.Count > 0 ? configuration.IisLogRoots : DefaultIisLogRoots;
+        var roots = configuration.IisLogRoots.Count > 0 ? configuration.IisLogRoots : [..DefaultIisLogRoots];
 
         foreach (var root in roots)
         {
@@ -290,7 +290,7 @@ internal sealed class AttackScanner
 
     private static void ScanIisFtpLogs(List<AttackEvent> attacks, List<string> errors, DateTimeOffset since, ScannerConfiguration configuration)
     {
-        var roots = configuration.FtpRoots.Count > 0 ? configuration.FtpRoots : DefaultFtpRoots;
+        var roots = configuration.FtpRoots.Count > 0 ? configuration.FtpRoots : [..DefaultFtpRoots];
 
         foreach (var root in roots)
         {
@@ -388,7 +388,7 @@ internal sealed class AttackScanner
 
     private static void ScanFileZillaLogs(List<AttackEvent> attacks, List<string> errors, DateTimeOffset since, ScannerConfiguration configuration)
     {
-        var roots = configuration.FileZillaRoots.Count > 0 ? configuration.FileZillaRoots : DefaultFileZillaRoots;
+        var roots = configuration.FileZillaRoots.Count > 0 ? configuration.FileZillaRoots : [..DefaultFileZillaRoots];
 
         foreach (var root in roots)
         {
