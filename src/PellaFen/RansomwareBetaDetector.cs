@@ -136,7 +136,7 @@ internal static class RansomwareBetaDetector
             return;
         }
 
-        var processName = Path.GetFileName(process.Trim());
+        var processName = Path.GetFileName(process.Trim().Replace('\\', '/'));
         if (configuration.RansomwareExcludedProcesses.Any(item => string.Equals(item, processName, StringComparison.OrdinalIgnoreCase)))
         {
             return;

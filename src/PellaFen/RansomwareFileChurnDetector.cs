@@ -140,7 +140,7 @@ internal static class RansomwareFileChurnDetector
         }
 
         var process = dataValues.TryGetValue("ProcessName", out var processName)
-            ? Path.GetFileName(processName.Trim())
+            ? Path.GetFileName(processName.Trim().Replace('\\', '/'))
             : string.Empty;
         if (String.IsNullOrWhiteSpace(process))
         {
