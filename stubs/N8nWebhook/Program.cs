@@ -38,7 +38,8 @@ while (true)
     var request = context.Request;
     using var body = new MemoryStream();
     request.InputStream.CopyTo(body);
-    var payloadSha256 = Convert.ToHexStringLower(SHA256.HashData(body.ToArray()));
+    var payload = body.ToArray();
+    var payloadSha256 = Convert.ToHexStringLower(SHA256.HashData(payload));
     var expectedSignature = Convert.ToHexStringLower(HMACSHA256.HashData(
         Encoding.UTF8.GetBytes(secret),
         Encoding.UTF8.GetBytes($"{request.Headers["X-SelvaLin-Timestamp"]}.{request.Headers["X-SelvaLin-Nonce"]}.{payloadSha256}")));
@@ -51,7 +52,7 @@ while (true)
     if (valid)
     {
         var file = Path.Combine(outputDirectory, $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{request.Headers["X-SelvaLin-Nonce"]}.json");
-        File.WriteAllBytes(file, body.ToArray());
+        File.WriteAllBytes(file, payload);
         answer = $"accepted from {request.Headers["X-SelvaLin-Machine"]}";
     }
 

@@ -82,6 +82,7 @@ public class EventRecord : IDisposable
     internal EventRecord(XElement element)
     {
         this.element = element;
+        Properties = DataValues().Select(value => new EventProperty(value)).ToList();
     }
 
     public int Id => int.Parse(Child(System, "EventID")?.Value ?? "0", CultureInfo.InvariantCulture);
@@ -96,7 +97,7 @@ public class EventRecord : IDisposable
         ? utc.ToLocalTime()
         : null;
 
-    public IList<EventProperty> Properties => DataValues().Select(value => new EventProperty(value)).ToList();
+    public IList<EventProperty> Properties { get; }
 
     private XElement? System => Child(element, "System");
 
