@@ -6,6 +6,7 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using PellaFen.Security;
 
 var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 for (var i = 0; i + 1 < args.Length; i += 2)
@@ -22,8 +23,7 @@ if (!options.TryGetValue("--secret", out var secret) || !options.TryGetValue("--
 var outputDirectory = Directory.CreateDirectory(options.GetValueOrDefault("--out", "received")).FullName;
 if (options.TryGetValue("--secret-file", out var secretFile))
 {
-    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(secretFile))!);
-    File.WriteAllBytes(secretFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(secret), null, DataProtectionScope.LocalMachine));
+    ProtectedSecretStore.SaveSecret(secretFile, secret);
     Console.WriteLine($"Protected secret written to {Path.GetFullPath(secretFile)}");
 }
 

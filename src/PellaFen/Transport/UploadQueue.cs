@@ -39,12 +39,13 @@ internal sealed class UploadQueue
         File.WriteAllText(Path.Combine(QueuePath, $"{DateTime.UtcNow:yyyyMMddHHmmssfffffff}-{Guid.NewGuid():N}.json"), json);
 
         var queued = GetQueuedFiles();
-        foreach (var path in queued.Take(Math.Max(0, queued.Count - maxReports)))
+        var dropped = Math.Max(0, queued.Count - maxReports);
+        foreach (var path in queued.Take(dropped))
         {
             File.Delete(path);
         }
 
-        return GetQueueDepth();
+        return queued.Count - dropped;
     }
 
     public UploadResult? Drain(N8nUploadClient client, string webhookUrl, string machineName, string clientVersion, string sharedSecret, int timeoutSeconds)
