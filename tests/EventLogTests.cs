@@ -18,6 +18,7 @@ public sealed class EventLogTests : IDisposable
 
         Environment.SetEnvironmentVariable("EVENTLOG_EXPORT_DIR", root);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(repository, "stubs", "bin") + Path.PathSeparator + path);
+        Directory.CreateDirectory(Path.GetDirectoryName(ChurnStatePath)!);
         File.Delete(ChurnStatePath);
     }
 
@@ -151,7 +152,7 @@ public sealed class EventLogTests : IDisposable
     [InlineData(50, 250, false, "file-churn")]
     [InlineData(200, 999, false, "file-churn")]
     [InlineData(200, 1000, false, "file-churn-critical")]
-    [InlineData(200, 1000, true, null)]
+    [InlineData(200, 1000, true, "file-churn-critical")]
     public void FileChurn_SignalsPastItsThresholds(int deletes, int writes, bool truncated, string? category)
     {
         var summary = new RansomwareFileChurnSummary { Enabled = true, DataAvailable = true, IsTruncated = truncated, DeleteOperationCount = deletes, WriteOperationCount = writes };

@@ -93,6 +93,19 @@ public sealed class ScanTests : IDisposable
         Assert.StartsWith(reason, result.AlertReason);
     }
 
+    [Theory]
+    [InlineData(600000, 3600, "600000/hour")]
+    [InlineData(30000, 7200, "360000/day")]
+    public void RateLabel_HoldsForLargeCounts(int count, int seconds, string label)
+    {
+        var start = DateTimeOffset.UtcNow.AddHours(-3);
+        var events = Enumerable.Range(0, count).Select(i => new AttackEvent { SourceIp = "198.51.100.7", Timestamp = start.AddSeconds(i == count - 1 ? seconds : 0) });
+
+        var attack = AggregatedAttack.FromGroup(events.GroupBy(e => e.SourceIp).Single());
+
+        Assert.Equal(label, attack.RateLabel);
+    }
+
     [Fact]
     public void LookbackDays_LeavesOutOlderEvents()
     {

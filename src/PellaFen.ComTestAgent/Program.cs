@@ -64,9 +64,9 @@ internal sealed record AggregatedAttack
 
         if (seconds <= 3600)
         {
-            return $"{(count * 3600) / seconds}/hour";
+            return $"{(count * 3600L) / seconds}/hour";
         }
 
-        return $"{(count * 86400) / seconds}/day";
+        return $"{(count * 86400L) / seconds}/day";
     }
 }

@@ -71,7 +71,7 @@ internal static class RansomwareFileChurnDetector
 
     public static RansomwareSignal? CreateSignal(RansomwareFileChurnSummary summary, ScannerConfiguration configuration)
     {
-        if (!summary.Enabled || !summary.DataAvailable || summary.IsTruncated)
+        if (!summary.Enabled || !summary.DataAvailable)
         {
             return null;
         }
