@@ -41,6 +41,7 @@ public sealed class UploadTests : IDisposable
             Directory.Delete(Path.Combine(SelvaLinPath, "queue"), true);
         }
 
+        Directory.CreateDirectory(Path.Combine(SelvaLinPath, "state"));
         File.Delete(Path.Combine(SelvaLinPath, "state", "upload-health.json"));
     }
 
