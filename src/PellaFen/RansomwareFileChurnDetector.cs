@@ -45,7 +45,7 @@ internal static class RansomwareFileChurnDetector
 
                     if (TryCreateActivity(record, configuration, out var activity))
                     {
-                        observed!.Add(activity!);
+                        observed.Add(activity!);
                     }
                 }
             }
@@ -142,7 +142,7 @@ internal static class RansomwareFileChurnDetector
         var process = dataValues.TryGetValue("ProcessName", out var processName)
             ? Path.GetFileName(processName.Trim().Replace('\\', '/'))
             : string.Empty;
-        if (String.IsNullOrWhiteSpace(process))
+        if (string.IsNullOrWhiteSpace(process))
         {
             process = "[unknown]";
         }

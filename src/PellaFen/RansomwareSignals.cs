@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Diagnostics.Eventing.Reader;
 using System.Runtime.Versioning;
 
 namespace PellaFen;

@@ -4,10 +4,6 @@ namespace PellaFen.Configuration;
 
 internal sealed record ClientConfiguration
 {
-    public ClientConfiguration()
-    {
-    }
-
     public string SchemaVersion { get; init; } = "2.0";
 
     public string Environment { get; init; } = "production";

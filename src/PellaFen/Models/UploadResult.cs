@@ -2,10 +2,6 @@ namespace PellaFen.Models;
 
 internal sealed record UploadResult
 {
-    public UploadResult()
-    {
-    }
-
     public bool Success { get; init; }
 
     public int StatusCode { get; init; }
