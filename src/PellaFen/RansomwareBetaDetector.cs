@@ -225,31 +225,24 @@ internal static class RansomwareBetaDetector
         {
             var lookbackMilliseconds = Math.Max(1L, (long)(DateTimeOffset.UtcNow - since).TotalMilliseconds);
             var query = $"*[System[(EventID={eventId}) and TimeCreated[timediff(@SystemTime) <= {lookbackMilliseconds}]]]";
-            var reader = new EventLogReader(new EventLogQuery(logName, PathType.LogName, query));
-            try
+            using var reader = new EventLogReader(new EventLogQuery(logName, PathType.LogName, query));
+            for (var record = reader.ReadEvent(); record is not null; record = reader.ReadEvent())
             {
-                for (var record = reader.ReadEvent(); record is not null; record = reader.ReadEvent())
+                using (record)
                 {
-                    using (record)
-                    {
-                        count++;
-                        processRecord(record);
-                    }
+                    count++;
+                    processRecord(record);
                 }
+            }
 
-                return new RansomwareSensorStatus
-                {
-                    Name = sensorName,
-                    Enabled = true,
-                    Available = true,
-                    State = "available",
-                    EventCount = count
-                };
-            }
-            finally
+            return new RansomwareSensorStatus
             {
-                reader.Dispose();
-            }
+                Name = sensorName,
+                Enabled = true,
+                Available = true,
+                State = "available",
+                EventCount = count
+            };
         }
         catch (EventLogNotFoundException)
         {
