@@ -637,12 +637,12 @@ internal sealed class AttackScanner
         }
 
         var loginPriority = AlertPriority(loginAssessment.State);
-        var ransomwareState = AlertPriority(ransomwareBeta!.State) > loginPriority
+        var mergedState = AlertPriority(ransomwareBeta!.State) > loginPriority
             ? ransomwareBeta.State
             : loginAssessment.State;
         var reason = loginAssessment.Reason + " " + ransomwareBeta.Reason;
 
-        return new AlertAssessment(ransomwareState, reason);
+        return new AlertAssessment(mergedState, reason);
     }
 
     private static int AlertPriority(string state)
